@@ -1,6 +1,6 @@
 /*
- * Example start program: listens for the trap sources given as <ip> <port> <oid> triples, one
- * server per port, until a line is entered or standard input ends.
+ * Example start: one server per port for the <ip> <port> <oid> triples given, until a line is
+ * entered or standard input ends.
  */
 using System;
 using System.Collections.Generic;
@@ -34,7 +34,7 @@ foreach (var group in sources.GroupBy(source => source.Port))
     }
 }
 
-// ReadLine returns a line, or null once standard input ends; either one stops the program.
+// A line or the end of input (null) stops the program.
 var input = Task.Run(Console.ReadLine);
 while (input.Wait(1000) == false)
 {
@@ -56,7 +56,7 @@ static void Print(List<SnmpTrapServer> servers)
     }
     foreach (var result in results)
     {
-        // Details holds one line per variable; each result is printed on one line.
+        // Details has a line per variable; they are joined here.
         Console.WriteLine($"{result.RemoteIP} {result.LocalPort} {result.Oid} {result.Value}{result.Details.Replace(Environment.NewLine, " | ")}");
     }
 }

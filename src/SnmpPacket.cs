@@ -132,7 +132,7 @@ namespace Sysavik.NetViewer.Plugins.SNMP
 
     public class SnmpV2Packet : SnmpPacket
     {
-        // Decodes any v2c PDU, so that the caller can tell a trap from the others by its type.
+        // Any v2c PDU decodes, so that the caller tells a trap by its type.
         public void Decode(byte[] buffer, int length)
         {
             var pdu = ReadPdu(buffer, length, out byte tag);

@@ -70,12 +70,9 @@ namespace Sysavik.NetViewer.Plugins.SNMP
         }
         public void Add(IPAddress ip, string oid)
         {
-            // A new address gets a one-item set; adding an OID twice leaves the set unchanged.
-            ip2oids.AddOrUpdate(ip, address => new HashSet<string> { oid }, (address, oids) =>
-            {
-                oids.Add(oid);
-                return oids;
-            });
+            // A new address gets a one-item set; adding an OID twice leaves the set unchanged. A
+            // known address gets a copy, so the receive callback never reads a set being changed.
+            ip2oids.AddOrUpdate(ip, address => new HashSet<string> { oid }, (address, oids) => new HashSet<string>(oids) { oid });
         }
         private void BeginRecv()
         {
@@ -127,14 +124,20 @@ namespace Sysavik.NetViewer.Plugins.SNMP
             catch
             {
             }
-            try
+            // Re-arming only after processing keeps a single receive outstanding on the shared
+            // buffer. A failed start is tried again until Close.
+            while (this.socket != null)
             {
-                // Re-arming only after processing keeps a single receive outstanding on the shared
-                // buffer.
-                this.BeginRecv();
-            }
-            catch
-            {
+                try
+                {
+                    this.BeginRecv();
+                    return;
+                }
+                catch
+                {
+                    // Paced, so a lasting error does not spin.
+                    System.Threading.Thread.Sleep(100);
+                }
             }
         }
         private SnmpPacket TryDecodeTrap(int len)

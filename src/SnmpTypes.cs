@@ -67,9 +67,7 @@ namespace Sysavik.NetViewer.Plugins.SNMP.Types
 
     public class Unknown(string value) : AsnValue<string>(value);
 
-    /// <summary>
-    /// An OBJECT IDENTIFIER in dotted form with no leading dot.
-    /// </summary>
+    // An OBJECT IDENTIFIER in dotted form with no leading dot.
     public class Oid : AsnValue<string>
     {
         internal Oid(BerReader contents) : base(Dotted(contents))
