@@ -228,8 +228,7 @@ namespace Sysavik.NetViewer.Plugins.SNMP
                 details.Append(item.Value);
             }
 
-            string detailsValue = details.ToString();
-            SnmpTrapResult trap = new SnmpTrapResult(remoteIP, localPort, oid, value1, detailsValue);
+            SnmpTrapResult trap = new SnmpTrapResult(remoteIP, localPort, oid, value1, details.ToString());
             lock (this.results)
             {
                 this.results.Add(trap);
