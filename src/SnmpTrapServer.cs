@@ -110,13 +110,13 @@ namespace Sysavik.NetViewer.Plugins.SNMP
                         // variable list, each carrying the full list as details.
                         foreach (var vb in packet.Pdu.VbList)
                         {
-                            string tail = vb.Oid.ToString();
-                            if (oids.Contains(tail) == false)
+                            string oid = vb.Oid.ToString();
+                            if (oids.Contains(oid) == false)
                             {
                                 continue;
                             }
 
-                            this.Push(remoteIP, localPort, tail, vb.Value, packet.Pdu.VbList);
+                            this.Push(remoteIP, localPort, oid, vb.Value, packet.Pdu.VbList);
                         }
                     }
                 }
@@ -196,24 +196,24 @@ namespace Sysavik.NetViewer.Plugins.SNMP
 
         private void Push(IPAddress remoteIP, int localPort, string oid, AsnType value, VbCollection data)
         {
-            object value1;
+            object plainValue;
             // Integer-like types are unwrapped to their plain value; any other type is kept as the
             // ASN object itself.
             if (value is Types.UInteger32 uInteger32)
             {
-                value1 = uInteger32.Value;
+                plainValue = uInteger32.Value;
             }
             else if (value is Types.Integer32 integer32)
             {
-                value1 = integer32.Value;
+                plainValue = integer32.Value;
             }
             else if (value is Types.Counter64 counter64)
             {
-                value1 = counter64.Value;
+                plainValue = counter64.Value;
             }
             else
             {
-                value1 = value;
+                plainValue = value;
             }
 
             var details = new StringBuilder();
@@ -228,7 +228,7 @@ namespace Sysavik.NetViewer.Plugins.SNMP
                 details.Append(item.Value);
             }
 
-            SnmpTrapResult trap = new SnmpTrapResult(remoteIP, localPort, oid, value1, details.ToString());
+            SnmpTrapResult trap = new SnmpTrapResult(remoteIP, localPort, oid, plainValue, details.ToString());
             lock (this.results)
             {
                 this.results.Add(trap);
